@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Assistant.App;
+
+public partial class App : Application
+{
+}
