@@ -33,9 +33,13 @@ public class ConfigurationTests : TempHome
     }
 
     [Fact]
-    public void RestoreRefusesAfterLaterEdit()
+    public void RestoreRemovesNewFileAndRefusesAfterLaterEdit()
     {
-        var backup = Configuration.Apply(Configuration.Preview(Snapshot.Read(home), Choose(false)));
+        File.Delete(Path.Combine(home, ".env"));
+        var plan = Configuration.Preview(Snapshot.Read(home), Choose(false));
+        Configuration.Restore(Configuration.Apply(plan), home);
+        Assert.False(File.Exists(Path.Combine(home, ".env")));
+        var backup = Configuration.Apply(plan);
         File.AppendAllText(Path.Combine(home, ".env"), "OTHER=1\n");
         Assert.Throws<InvalidOperationException>(() => Configuration.Restore(backup, home));
         Assert.EndsWith("OTHER=1\n", Read(".env"));
