@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.RegularExpressions;
 using YamlDotNet.RepresentationModel;
 
@@ -67,15 +66,15 @@ public static class Configuration
     public static string Apply(Plan plan)
     {
         var home = plan.Before.Home; var backup = Directory.CreateDirectory(Path.Combine(home, "backups", "assistant-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"))).FullName;
-        var texts = new[] { plan.Config, plan.Env };
-        for (var i = 0; i < 2; i++)
+        var written = Files.Zip(new[] { plan.Config, plan.Env }).ToList();
+        foreach (var (name, text) in written)
         {
-            var file = Path.Combine(home, Files[i]);
-            if (File.Exists(file)) File.Copy(file, Path.Combine(backup, Files[i]));
-            File.WriteAllText(Path.Combine(backup, "applied-" + Files[i]), texts[i], new UTF8Encoding(false));
-            File.WriteAllText(file, texts[i], new UTF8Encoding(false));
+            var file = Path.Combine(home, name);
+            if (File.Exists(file)) File.Copy(file, Path.Combine(backup, name));
+            File.WriteAllText(Path.Combine(backup, "applied-" + name), text);
+            File.WriteAllText(file, text);
         }
-        if (Text(Path.Combine(home, Files[0])) != plan.Config || Text(Path.Combine(home, Files[1])) != plan.Env) throw new InvalidOperationException("写入后读回的内容与预览不一致。");
+        if (written.Any(w => Text(Path.Combine(home, w.First)) != w.Second)) throw new InvalidOperationException("写入后读回的内容与预览不一致。");
         return backup;
     }
     public static void Restore(string backup, string home)
