@@ -107,10 +107,10 @@ public partial class MainWindow : Window
     void CancelClick(object sender, RoutedEventArgs e) => operation?.Cancel();
     async Task Run(Func<CancellationToken, Task> action)
     {
-        if (busy) return; busy = true; operation = new CancellationTokenSource(); IsInputsEnabled(false);
-        try { await action(operation.Token); } catch (Exception e) { if (!closing) Failure(e); } finally { operation.Dispose(); operation = null; busy = false; if (!closing) IsInputsEnabled(true); }
+        if (busy) return; busy = true; operation = new CancellationTokenSource(); SetInputsEnabled(false);
+        try { await action(operation.Token); } catch (Exception e) { if (!closing) Failure(e); } finally { operation.Dispose(); operation = null; busy = false; if (!closing) SetInputsEnabled(true); }
     }
-    void IsInputsEnabled(bool value)
+    void SetInputsEnabled(bool value)
     {
         foreach (var control in new Control[] { HomeBox, AddressBox, TokenBox, ModelBox, TitleBox, ReferenceBox, AggregatorBox, MoaCheck, ConnectButton }) control.IsEnabled = value;
         if (demo) TokenBox.IsEnabled = false;
